@@ -3,31 +3,6 @@ using Microsoft.Extensions.Logging;
 namespace templates
 {
     /// <summary>
-    /// Интерфейс асинхронного воркера
-    /// </summary>
-    public interface IRobot : IStepDebugger, IDisposable
-    {
-        public string Name { get; set; }
-        public string Group { get; set; }
-        RobotAction Before { get; set; }
-        RobotAction Loop { get; set; }
-        RobotAction After { get; set; }
-        public IRobots Owner { get; set; }
-        /// <summary> "Health" check </summary>
-        bool Alive { get; }
-        string Stats { get; }
-        Dictionary<string, string> Bulletin { get; }
-        int ID { get; set; }
-        int JoinTime { get; set; }
-        int SleepTime { get; set; }
-        void Start();
-        void Stopping();
-        bool Stop(int Time = 0);
-        void Restart();
-    }
-    public delegate void RobotAction(IRobot robot);
-
-    /// <summary>
     /// Базовый класс воркера
     /// </summary>
     public class Robot : IRobot
