@@ -191,7 +191,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
             {
                 if (e.InnerException.InnerException != null && e.InnerException.InnerException is System.Net.Sockets.SocketException)
                 {
-                    var eCode = (short)(e.InnerException.InnerException as System.Net.Sockets.SocketException).ErrorCode;
+                    var eCode = (short)(e.InnerException.InnerException as System.Net.Sockets.SocketException).SocketErrorCode;
                     // The SocketException code is cast to short. 10061 is mapped to 503, keeping
                     // the socket code as SubCode.
                     if (eCode == 10061) // No connection could be made because the target machine actively refused
