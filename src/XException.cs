@@ -98,9 +98,9 @@ namespace templates
 
 
         /// <summary>
-        /// Expects Windows paths with a backslash before the file name; frames with forward-slash
-        /// paths do not match.
+        /// Takes the file name after the last backslash or forward slash, so Windows and Unix
+        /// paths both match.
         /// </summary>
-        static Regex traceline = new Regex(@"at (.+?) in .+\\(.+?:line \d+)");
+        static Regex traceline = new Regex(@"at (.+?) in .+[\\/](.+?:line \d+)");
     }
 }
