@@ -104,9 +104,8 @@ public class Robots : IRobots, IDisposable
     {
         lock (syncRoot)
         {
-            // The lock covers only building the enumerable. Enumeration happens later, outside the
-            // lock.
-            return ReadList(group);
+            // The list is copied under the lock, so a later Add or Remove cannot break its reading.
+            return ReadList(group).ToList();
         }
     }
     public IEnumerable<IRobot> ReadList(string group = null)
@@ -116,7 +115,7 @@ public class Robots : IRobots, IDisposable
         return list.Values.Where(l => l.Group == group);
     }
     /// <summary> Список воркеров </summary>
-    public IEnumerable<RobotInfo> List => list.Select(r => new RobotInfo(r.Value));
+    public IEnumerable<RobotInfo> List => GetList().Select(r => new RobotInfo(r));
     /// <summary>Воркер по имени и группе</summary>
     public IRobot Get(string Name, string Group = "Default") => list.TryGetValue((Group, Name), out var rob) ? rob : null;
     /// <summary>Воркер по ID</summary>

@@ -102,7 +102,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
     /// <param name="data"></param>
     /// <param name="parameters"></param>
     /// <returns></returns>
-    protected virtual StringContent createStringContent(string data, object parameters = null) => new StringContent(data, System.Text.Encoding.UTF8, "application/json");
+    protected virtual StringContent createStringContent(string data, object parameters = null) => new StringContent(data ?? "", System.Text.Encoding.UTF8, "application/json");
     /// <summary>
     /// Создать url с параметрами
     /// </summary>
@@ -282,6 +282,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
         // The body read reuses the client's Timeout as its own limit, so sending and reading can
         // each take the full httpTimeout.
         var r = await loadResponse(response, http.Timeout);
+        response.Dispose();
         debugger?.Debug($"send result {r} {r.Value}");
         return r;
     }
@@ -405,6 +406,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
             return er;
         }
         var r = await loadResponseBin(response, http.Timeout);
+        response.Dispose();
         debugger?.Debug($"send result {r} {r.Value}");
         return r;
     }

@@ -80,7 +80,6 @@ namespace templates
 
             var m = timeReg01.Match(timestr);
 
-            // The seconds group is matched but never added.
             if (m.Success) //2330 - для тех случаев, когда в стуктуре минут
             {
                 // A bare time is anchored to today's local date.
@@ -90,6 +89,8 @@ namespace templates
                 {   //минуты
                     date = date.AddMinutes(short.Parse(m.Groups[2].Value));
                 }
+                if (m.Groups[3].Success)
+                    date = date.AddSeconds(short.Parse(m.Groups[3].Value));
                 return date;
             }
 
@@ -126,15 +127,17 @@ namespace templates
                 {   //минуты
                     date = date.AddMinutes(short.Parse(m.Groups[2].Value));
                 }
+                if (m.Groups[3].Success)
+                    date = date.AddSeconds(short.Parse(m.Groups[3].Value));
                 return Convert(date, localZone, TimeZoneInfo.Utc);
             }
 
             DateTime dtResult;            
-            if (DateTime.TryParse(timestr, out dtResult))
+            if (DateTime.TryParse(timestr, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out dtResult))
             {
-                // A full date string is treated as localZone time, whatever Kind TryParse
-                // produced.
-                return Convert(dtResult,  localZone, TimeZoneInfo.Utc) ;
+                // A full date string without a zone is treated as localZone time; one with a UTC
+                // marker or an offset is already turned to UTC by TryParse.
+                return dtResult.Kind == DateTimeKind.Utc ? dtResult : Convert(dtResult,  localZone, TimeZoneInfo.Utc) ;
             }
 
             return null;

@@ -63,9 +63,10 @@ namespace templates
         }
 
         /// <summary>
-        /// Captured once at startup from the UI culture; later culture changes are not seen.
+        /// Captured once at startup from the current culture, the one TryParse reads with; later
+        /// culture changes are not seen.
         /// </summary>
-        public static string uiSep = System.Globalization.CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator; //в зависимости от настроек виндовс
+        public static string uiSep = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator; //в зависимости от настроек виндовс
 
         /// <summary>
         /// Преобразование из строки в decimal c учетом заданного разделителя
@@ -88,7 +89,7 @@ namespace templates
                 else
                     ok = double.TryParse(number.Replace(',', '.'), out db);
 
-                if (ok)
+                if (ok && Math.Abs(db) < (double)decimal.MaxValue)
                     return (decimal)db;
             }
             else //CASE: в строке не содержится E - в составе экспоненты
@@ -174,9 +175,8 @@ namespace templates
             //см. Add0x(this string) - обратная функция
             if (string.IsNullOrWhiteSpace(str))
                 return str;
-            // Lower-casing keeps the output comparable with Add0x, but the prefix check itself is
-            // case-sensitive.
-            if (str?.StartsWith("0x") == true)
+            // Lower-casing keeps the output comparable with Add0x; the prefix may be 0x or 0X.
+            if (str?.StartsWith("0x", StringComparison.OrdinalIgnoreCase) == true)
                 return str.Substring(2).ToLower();
             return str.ToLower();
         }
@@ -190,7 +190,7 @@ namespace templates
             //см. Cut0x(this string) - обратная функция
             if (string.IsNullOrWhiteSpace(str))
                 return str;
-            if (!str.StartsWith("0x"))
+            if (!str.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                 return $"0x" + str.ToLower();
             return str.ToLower();
         }

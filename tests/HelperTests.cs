@@ -33,11 +33,12 @@ namespace templates.Tests
         }
 
         [Theory]
-        [InlineData("2330")]
-        [InlineData("23:30")]
-        public void Parse_BareTime_IsTodayLocal(string time)
+        [InlineData("2330", 0)]
+        [InlineData("23:30", 0)]
+        [InlineData("23:30:15", 15)]
+        public void Parse_BareTime_IsTodayLocal(string time, int seconds)
         {
-            Assert.Equal(DateTime.Now.Date.AddHours(23).AddMinutes(30), Time.Parse(time));
+            Assert.Equal(DateTime.Now.Date.AddHours(23).AddMinutes(30).AddSeconds(seconds), Time.Parse(time));
         }
 
         [Fact]
@@ -54,6 +55,9 @@ namespace templates.Tests
 
             Assert.Equal(new DateTime(2024, 3, 5, 4, 8, 0), Time.ParseToUtc("2024-03-05 07:08", plus3));
             Assert.Equal(DateTime.UtcNow.AddHours(3).Date.AddHours(20).AddMinutes(30), Time.ParseToUtc("2330", plus3));
+            Assert.Equal(DateTime.UtcNow.AddHours(3).Date.AddHours(20).AddMinutes(30).AddSeconds(15), Time.ParseToUtc("23:30:15", plus3));
+            Assert.Equal(new DateTime(2024, 3, 5, 7, 8, 0), Time.ParseToUtc("2024-03-05T07:08:00Z", plus3));
+            Assert.Equal(new DateTime(2024, 3, 5, 5, 8, 0), Time.ParseToUtc("2024-03-05T07:08:00+02:00", plus3));
         }
 
         [Theory]
@@ -132,6 +136,19 @@ namespace templates.Tests
         {
             CultureInfo.CurrentCulture = Culture(separator);
             Assert.Equal(expected == null ? null : decimal.Parse(expected, CultureInfo.InvariantCulture), number.ToDecimal(separator));
+        }
+
+        [Fact]
+        public void ToDecimal_WithoutSeparator_ReadsWithTheRegionalFormat_NotTheDisplayLanguage()
+        {
+            CultureInfo.CurrentUICulture = Culture(".");
+            CultureInfo.CurrentCulture = Culture(",");
+            // A fresh load of the library, so its separator is captured under these cultures.
+            var context = new System.Runtime.Loader.AssemblyLoadContext("cultures", true);
+            var toDecimal = context.LoadFromAssemblyPath(typeof(XString).Assembly.Location).GetType("templates.XString").GetMethod("ToDecimal", new[] { typeof(string) });
+
+            Assert.Equal(1.5m, toDecimal.Invoke(null, new object[] { "1,5" }));
+            context.Unload();
         }
 
         [Fact]

@@ -130,6 +130,20 @@ namespace templates.Tests
         }
 
         [Fact]
+        public void GetListAndList_AreTakenWhenCalled_AnAddBeforeTheReadDoesNotBreakThem()
+        {
+            var robots = new Robots();
+            robots.Add(new Robot { Name = "a" });
+            var list = robots.GetList();
+            var infos = robots.List;
+
+            robots.Add(new Robot { Name = "b" });
+
+            Assert.Equal("a", Assert.Single(list).Name);
+            Assert.Equal("a", Assert.Single(infos).Name);
+        }
+
+        [Fact]
         public void StartAndStop_StartAndStopThemAll_DisposeStopsEveryRunningRobot()
         {
             var robots = new Robots();

@@ -74,6 +74,7 @@ namespace templates.Tests
             var connect = new Connect();
 
             Assert.Equal("PUT /a x", (await site.Put(connect, "/a", "x")).Value);
+            Assert.Equal("PUT /a", (await site.Put(connect, "/a", null)).Value);
             Assert.Equal("PATCH /a y", (await site.Patch(connect, "/a", "y")).Value);
             Assert.Equal("DELETE /a", (await site.Delete(connect, "/a")).Value);
         }
