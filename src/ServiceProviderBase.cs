@@ -214,7 +214,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
 
         }
         // This is the fallback for any exception that has no recognised inner exception.
-        return new Result<T>(2001, e.Message) { SubCode = 2002 }; ;
+        return new Result<T>(2001, e.Message) { SubCode = 2002 };
     }
 
 

@@ -112,7 +112,7 @@ namespace templates
                 }
 
                 raw += r.Value;
-                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw }; ;
+                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw };
             }
             catch (Exception ex)
             {
@@ -274,7 +274,7 @@ namespace templates
                     return new Result<T>(r) { Raw = r.Value };
                 }
                 raw = r.Value;
-                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw }; ;
+                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw };
             }
             catch (Exception ex)
             {
@@ -465,7 +465,7 @@ namespace templates
                     return new Result<T>(r) { Raw = r.Value };
                 }
                 raw = r.Value;
-                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw }; ;
+                return new Result<T>(Deserialize<T>(r.Value)) { Raw = raw };
             }
             catch (Exception ex)
             {

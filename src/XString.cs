@@ -239,7 +239,7 @@ namespace templates
             if (hex.Length % 2 != 0)
             {
                 throw new FormatException("Hex must have an even number of characters");
-            };
+            }
 
             var prefix = hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
             if (prefix && hex.Length == 2)
