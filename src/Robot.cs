@@ -159,7 +159,7 @@ namespace templates
                 if (Join(Time))
                     return true;
                 // если не уходит по таймауту LOOP - значит заметно блокировки основного цикла, в нормале 500 мсек
-                Debug($"Interrupting...");
+                Debug("Interrupting...");
                 // Interrupt only takes effect when the thread blocks, for example in Sleep or
                 // Join. The second Join waits the same Time again, so Stop can take up to twice
                 // Time.
@@ -216,7 +216,7 @@ namespace templates
                     // Stop always returns true, so Start always follows unless an exception is
                     // thrown.
                     var result = Stop(JoinTime);
-                    Debug($"Stopping: " + (result ? "success" : "failed"));
+                    Debug("Stopping: " + (result ? "success" : "failed"));
                     if (result)
                         Start();
                 }

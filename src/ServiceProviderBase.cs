@@ -252,7 +252,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
         // On a non-success status, the body read so far is returned in Value, and the HTTP status
         // is kept as SubCode.
         if (!response.IsSuccessStatusCode)
-            return new Result<string>((short)2001, response.ReasonPhrase) { SubCode = (short)response.StatusCode, Value = content };
+            return new Result<string>(2001, response.ReasonPhrase) { SubCode = (short)response.StatusCode, Value = content };
         return new Result<string>(content);
     }
     /// <summary>
@@ -383,7 +383,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
             return new Result<byte[]>(2001, $"Read response exception {e.Message} reponse status {response.StatusCode} message {response.ReasonPhrase}") { SubCode = (short)response.StatusCode };
         }
         if (!response.IsSuccessStatusCode)
-            return new Result<byte[]>((short)2001, response.ReasonPhrase) { SubCode = (short)response.StatusCode, Value = content };
+            return new Result<byte[]>(2001, response.ReasonPhrase) { SubCode = (short)response.StatusCode, Value = content };
         return new Result<byte[]>(content);
     }
     /// <summary>
@@ -442,7 +442,7 @@ public class ServiceProviderBase : IStepDebugger, IDisposable
             {
                 var period = Time.UtcNow - connect.RequestStarted;
                 if (period < requestPeriod)
-                    await Task.Delay((int)(requestPeriod.TotalMilliseconds - period.TotalMilliseconds));
+                    await Task.Delay(requestPeriod - period);
             }
             connect.RequestStarted = Time.UtcNow;
             var task = sendLoadBin(connect.Client, req);

@@ -191,7 +191,7 @@ namespace templates
             if (string.IsNullOrWhiteSpace(str))
                 return str;
             if (!str.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                return $"0x" + str.ToLower();
+                return "0x" + str.ToLower();
             return str.ToLower();
         }
 
@@ -199,28 +199,28 @@ namespace templates
 
         static readonly Dictionary<char, byte> hexmap = new Dictionary<char, byte>
         {
-           {'a',(byte)0xa},
-           {'b',(byte)0xb},
-           {'c',(byte)0xc},
-           {'d',(byte)0xd},
-           {'e',(byte)0xe},
-           {'f',(byte)0xf},
-           {'A',(byte)0xa},
-           {'B',(byte)0xb},
-           {'C',(byte)0xc},
-           {'D',(byte)0xd},
-           {'E',(byte)0xe},
-           {'F',(byte)0xf},
-           {'0',(byte)0x0},
-           {'1',(byte)0x1},
-           {'2',(byte)0x2},
-           {'3',(byte)0x3},
-           {'4',(byte)0x4},
-           {'5',(byte)0x5},
-           {'6',(byte)0x6},
-           {'7',(byte)0x7},
-           {'8',(byte)0x8},
-           {'9',(byte)0x9},
+           {'a',0xa},
+           {'b',0xb},
+           {'c',0xc},
+           {'d',0xd},
+           {'e',0xe},
+           {'f',0xf},
+           {'A',0xa},
+           {'B',0xb},
+           {'C',0xc},
+           {'D',0xd},
+           {'E',0xe},
+           {'F',0xf},
+           {'0',0x0},
+           {'1',0x1},
+           {'2',0x2},
+           {'3',0x3},
+           {'4',0x4},
+           {'5',0x5},
+           {'6',0x6},
+           {'7',0x7},
+           {'8',0x8},
+           {'9',0x9},
        };
 
         /// <summary>
