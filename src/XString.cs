@@ -293,11 +293,10 @@ namespace templates
         /// </summary>
         public static string HexString(this byte[] bytes)
         {
-            var result = _lookup32;
             var chars = new char[bytes.Length * 2];
             for (int i = 0; i < bytes.Length; i++)
             {
-                var val = result[bytes[i]];
+                var val = _lookup32[bytes[i]];
                 chars[2 * i] = (char)val;
                 chars[2 * i + 1] = (char)(val >> 16);
             }
@@ -306,11 +305,10 @@ namespace templates
 
         public static string HexString(this Span<byte> bytes)
         {
-            var result = _lookup32;
             var chars = new char[bytes.Length * 2];
             for (int i = 0; i < bytes.Length; i++)
             {
-                var val = result[bytes[i]];
+                var val = _lookup32[bytes[i]];
                 chars[2 * i] = (char)val;
                 chars[2 * i + 1] = (char)(val >> 16);
             }
