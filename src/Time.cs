@@ -70,7 +70,7 @@ namespace templates
         /// Accepts "HH", "HHmm", "HH:mm" and "HH:mm:ss", with optional colons. Example: "2330"
         /// matches as 23 and 30.
         /// </summary>
-        static System.Text.RegularExpressions.Regex timeReg01 = new System.Text.RegularExpressions.Regex(@"^(\d{2}):?(\d{2})?:?(\d{2})?$");
+        static System.Text.RegularExpressions.Regex timeReg = new System.Text.RegularExpressions.Regex(@"^(\d{2}):?(\d{2})?:?(\d{2})?$");
         public static DateTime? Parse(string timestr)
         {
             if (string.IsNullOrWhiteSpace(timestr))
@@ -78,7 +78,7 @@ namespace templates
                 return null;
             }
 
-            var m = timeReg01.Match(timestr);
+            var m = timeReg.Match(timestr);
 
             if (m.Success) //2330 - для тех случаев, когда в стуктуре минут
             {
@@ -114,7 +114,7 @@ namespace templates
                 return null;
             }
 
-            var m = timeReg01.Match(timestr); // прогнозируемоя дата должна быть в Utc
+            var m = timeReg.Match(timestr); // прогнозируемоя дата должна быть в Utc
 
             if (m.Success) //2330 - для тех случаев, когда в стуктуре минут
             {

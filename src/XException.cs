@@ -35,7 +35,7 @@ namespace templates
 
             // Only frames with file and line info match the pattern, so traces built without
             // symbols yield an empty string.
-            string result = string.Join(" // ", parceTrace(strace)); //Join - быстрая конкантенация переменного кол-ва параметров
+            string result = string.Join(" // ", parseTrace(strace)); //Join - быстрая конкантенация переменного кол-ва параметров
 
             if (exception.InnerException != null)
             {
@@ -60,7 +60,7 @@ namespace templates
 
         public static string LastTrace(this System.Exception exception)
         {
-            return string.Join(" // ", parceTrace(exception.StackTrace, 1)); //Join - быстрая конкантенация переменного кол-ва параметров
+            return string.Join(" // ", parseTrace(exception.StackTrace, 1)); //Join - быстрая конкантенация переменного кол-ва параметров
         }
 
         public static string MessageLastTrace(this System.Exception exception)
@@ -70,7 +70,7 @@ namespace templates
 
 
 
-        private static string[] parceTrace(string trace, int lines = 0)
+        private static string[] parseTrace(string trace, int lines = 0)
         {
             if (trace == null)
             {
@@ -85,11 +85,11 @@ namespace templates
             }
 
             // A lines value of 0 means all frames; otherwise at most that many from the top.
-            int MaxResult = (lines == 0 ? mc.Count : Math.Min(mc.Count, lines));
+            int maxResult = (lines == 0 ? mc.Count : Math.Min(mc.Count, lines));
 
-            string[] results = new string[MaxResult];
+            string[] results = new string[maxResult];
 
-            for (int i = 0; i < MaxResult; i++)
+            for (int i = 0; i < maxResult; i++)
             {
                 results[i] = mc[i].Groups[1].Value + " " + mc[i].Groups[2].Value;
             }
